@@ -617,7 +617,7 @@ namespace Agilent.SYVOTOR.NPR
 					}
 				}
 				result = new TallalorNPRPerformance(cancelTones, project.Signal.ToneSpacing);
-				if (done)
+				if (done && !abort)
 				{
 					if (correcting)
 						correctionStatus = CorrectionStatus.Passed;

@@ -134,7 +134,7 @@ namespace Agilent.SYVOTOR.NPR
             {
                 // Null is accepted and skips the format check.
                 if (value != null && !VisaResourceName.IsValid(value))
-                    throw new ArgumentException("Invalid Signal Generator address");
+                    throw new ArgumentException("Invalid Spectrum Analyzer address");
 
                 // The Equals test leaves the field untouched when the value is the same.
                 if (!Equals(address, value))
