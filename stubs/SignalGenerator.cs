@@ -187,13 +187,13 @@ namespace Agilent.SYVOTOR.Hardware
 		/// </summary>
 		internal void Output(out double[] frequencies, out double[] powers)
 		{
-			double total = Math.Pow(10, settings.RFPower/10);
 			if (!settings.RFOutputEnabled)
 			{
 				frequencies = new double[0];
 				powers = new double[0];
 				return;
 			}
+			double total = Math.Pow(10, settings.RFPower/10);
 			if (!settings.ArbEnabled)
 			{
 				frequencies = new double[] {settings.RFFrequency};
