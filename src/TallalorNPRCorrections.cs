@@ -420,6 +420,7 @@ namespace Agilent.SYVOTOR.NPR
 			{
 				throw new TallalorNPRSignalGeneratorException("Unable to connect to Signal Generator");
 			}
+			if (sg == null) throw new TallalorNPRSignalGeneratorException("Unable to connect to Signal Generator");
 
 			SpectrumAnalyzer sa = null;
 			try
@@ -430,6 +431,7 @@ namespace Agilent.SYVOTOR.NPR
 			{
 				throw new TallalorNPRSpectrumAnalyzerException("Unable to connect to Spectrum Analyzer");
 			}
+			if (sa == null) throw new TallalorNPRSpectrumAnalyzerException("Unable to connect to Spectrum Analyzer");
 
 			project.Signal.SelfTest(sg, sa);
 

@@ -109,22 +109,27 @@ namespace Agilent.SYVOTOR.NPR
 		{
 			// Appends the suffix unless the name already ends in .npr, case-insensitively; "a.NPR"
 			// is kept while "a.npr.bak" becomes "a.npr.bak.npr".
-			if (filename.ToLower().LastIndexOf(".npr") != filename.Length - 4)
+			if (!filename.ToLower().EndsWith(".npr"))
 			{
 				filename = filename + ".npr";
 			}
 			FileStream stream = new FileStream(filename, FileMode.Create);
 			BinaryWriter writer = new BinaryWriter(stream);
-			// Section order must match the order read in Open.
-			writer.Write(fileID);
-			writer.Write(1);
+			try
+			{
+				// Section order must match the order read in Open.
+				writer.Write(fileID);
+				writer.Write(1);
 
-			nprSignal.Save(writer);
-			nprCorrections.Save(writer);
-			nprSignalGenerator.Save(writer);
-			nprSpectrumAnalyzer.Save(writer);
-			
-			writer.Close();
+				nprSignal.Save(writer);
+				nprCorrections.Save(writer);
+				nprSignalGenerator.Save(writer);
+				nprSpectrumAnalyzer.Save(writer);
+			}
+			finally
+			{
+				writer.Close();
+			}
 
 			this.filename = filename;
 		}

@@ -36,6 +36,7 @@ namespace Agilent.SYVOTOR.NPR
 			} catch {
 				throw new TallalorNPRSignalGeneratorException("Unable to connect to Signal Generator");				
 			}
+			if (sg == null) throw new TallalorNPRSignalGeneratorException("Unable to connect to Signal Generator");
 			SelfTest(sg, null);
 			project.Corrections.ValidateCorrection(sg);
 			sg.RFFrequency = Frequency;
@@ -180,7 +181,10 @@ namespace Agilent.SYVOTOR.NPR
 
 		public PhaseDistributionMode PhaseDistribution {
 			get { return this.phaseDistribution; }
-			set { this.phaseDistribution = value; }
+			set {
+				project.Corrections.ClearCorrectionData();
+				this.phaseDistribution = value;
+			}
 		}
 		
 		public int PhaseSeed {

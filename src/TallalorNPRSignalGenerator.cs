@@ -53,6 +53,7 @@ namespace Agilent.SYVOTOR.NPR
 			} catch {
 				throw new TallalorNPRSignalGeneratorException("Unable to connect to Signal Generator");				
 			}
+			if (sg == null) throw new TallalorNPRSignalGeneratorException("Unable to connect to Signal Generator");
 			// RF output is switched off before the ARB so that the output is not left on while
 			// playback stops.
 			sg.RFOutputEnabled = false;
@@ -127,12 +128,14 @@ namespace Agilent.SYVOTOR.NPR
 
 		internal void Save(BinaryWriter writer)
 		{
-			writer.Write(address);
+			// A null address is written as an empty string, and read back as null.
+			writer.Write(address != null ? address : "");
 		}
 
 		internal void Load(BinaryReader reader, int version)
 		{
 			address = reader.ReadString();
+			if (address.Length == 0) address = null;
 		}
 
 		internal void SetDefaults()

@@ -144,13 +144,15 @@ namespace Agilent.SYVOTOR.NPR
 
         internal void Save(BinaryWriter writer)
         {
-            // Save and Load write and read only the address, in the same order.
-            writer.Write(address);
+            // Save and Load write and read only the address, in the same order; a null address is
+            // written as an empty string and read back as null.
+            writer.Write(address != null ? address : "");
         }
 
         internal void Load(BinaryReader reader, int version)
         {
             address = reader.ReadString();
+            if (address.Length == 0) address = null;
         }
 
         internal void SetDefaults()
@@ -234,7 +236,7 @@ namespace Agilent.SYVOTOR.NPR
             {
                 // With single sweep mode the marker reads from the trace already captured, so no
                 // new sweep is needed here.
-                sa.MarkerPosition = testFreq - 800e3;  // use 800 KHz so that it will be away from attenuator and spurs
+                sa.MarkerPosition = testFreqAbs - 800e3;  // use 800 KHz so that it will be away from attenuator and spurs
                 double ampl = sa.MarkerValue;
                 if ((actualAmpl - ampl) < 20.0)
                     result.hasRFConnection = false;

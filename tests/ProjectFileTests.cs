@@ -57,6 +57,14 @@ public class ProjectFileTests : BenchTest
 		Assert.False(opened.Corrections.IgnoreCarrier);
 		Assert.Equal("TCPIP0::127.0.0.1::INSTR", opened.SignalGenerator.Address);
 		Assert.Equal("GPIB0::7::INSTR", opened.SpectrumAnalyzer.Address);
+
+		// A null address is allowed, and is saved and opened as null.
+		project.SignalGenerator.Address = null;
+		project.SpectrumAnalyzer.Address = null;
+		project.Save();
+		opened.Open(file);
+		Assert.Null(opened.SignalGenerator.Address);
+		Assert.Null(opened.SpectrumAnalyzer.Address);
 	}
 
 	[Fact]

@@ -21,7 +21,8 @@ public class SignalTests : BenchTest
 	{
 		events.Clear();
 		project.Signal.NotchWidth = 2;
-		Assert.Equal(new[] {"status Cleared"}, events);
+		project.Signal.PhaseDistribution = TallalorNPRSignal.PhaseDistributionMode.Parabolic;
+		Assert.Equal(new[] {"status Cleared", "status Cleared"}, events);
 	}
 
 	[Fact]
