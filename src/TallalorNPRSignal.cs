@@ -51,64 +51,63 @@ namespace Agilent.SYVOTOR.NPR
 		/// </summary>
 		public double[] ComputeCCDF(double increment)
 		{
-			// The FFT length is at least twice the tone count and at least 32768, doubled until
-			// both hold. With 801 tones that gives 32768 points.
-			int i = 2*ToneCount;
+			// The FFT length starts at twice the tone count and is doubled until it is at least
+			// 32768. With 801 tones that gives 51264 points.
+			int length = 2*ToneCount;
 		
-			while (i < (1<<15)) i<<=1;
+			while (length < (1<<15)) length<<=1;
 
-			Complex[] csd = new Complex[i];
+			Complex[] csd = new Complex[length];
 
 			foreach (SignalTone signalTone in GetSignalTones()) {
 				long index = signalTone.Offset;
 				// Negative tone offsets wrap to the top of the spectrum buffer, which is where an
 				// inverse FFT expects negative frequencies.
-				if (index < 0) index += i;
+				if (index < 0) index += length;
 				csd[index] = signalTone.ComplexValue;
 			}
 			Complex[] wave = Dsp.IFFT(csd);
 			csd = null;
 
-			double[] psd = new double[i];
-			double avg = 0;
-			for (int j = 0; j < i; j++) {
+			double[] psd = new double[length];
+			double total = 0;
+			for (int j = 0; j < length; j++) {
 				double re = wave[j].Real;
 				double im = wave[j].Imaginary;
 				psd[j] = re*re + im*im;
-				avg += psd[j];
+				total += psd[j];
 			}
 			wave = null;
 
-			double average = avg/i;
+			double average = total/length;
 			long count = 0;
-			ArrayList codd = new ArrayList(i);
+			ArrayList levels = new ArrayList(length);
 
 			// Samples below the mean power are counted straight away as lying under every
 			// threshold, since every threshold here is 0 dB or more.
-			for (int j = 0; j < i; j++) {
+			for (int j = 0; j < length; j++) {
 				double v = psd[j];
 				if (v >= average) {
-					double vv = 10*Math.Log10(v/average);
-					codd.Add(vv);
+					levels.Add(10*Math.Log10(v/average));
 				} else {
 					count++;
 				}
 			}
 			psd = null;
 
-			double[] xeven = (double[]) codd.ToArray(typeof(double));
+			double[] sortedLevels = (double[]) levels.ToArray(typeof(double));
 			
-			codd = null;
-			Array.Sort(xeven);
-			IEnumerator e = xeven.GetEnumerator();
+			levels = null;
+			Array.Sort(sortedLevels);
+			IEnumerator e = sortedLevels.GetEnumerator();
 			e.MoveNext();
 
 			// There is one bin per increment from 0 dB to 15 dB, so an increment of 0.1 gives 151
 			// bins. Bins left after every sample is counted stay at zero.
-			double[] cddf = new double[1+(int) (15/increment)];
+			double[] ccdf = new double[1+(int) (15/increment)];
 
-			for (int j = 0; j < cddf.Length; j++) {
-				if (count >= i) break;
+			for (int j = 0; j < ccdf.Length; j++) {
+				if (count >= length) break;
 
 
 				double z = j*increment;
@@ -120,11 +119,10 @@ namespace Agilent.SYVOTOR.NPR
 				}
 
 				// The fraction of samples whose power is at or above z dB relative to the mean.
-				double val = (double) (i-count)/i;
-				cddf[j] = val;
+				ccdf[j] = (double) (length-count)/length;
 			}
 
-			return cddf;
+			return ccdf;
 		}
 
 		#region Public params
@@ -191,17 +189,16 @@ namespace Agilent.SYVOTOR.NPR
 			get { return phaseSeed; }
 			set {
 				project.Corrections.ClearCorrectionData();
-				int v = value;
 				ArgumentOutOfRangeException ae = null;
 
-				if (v < 0) {
+				if (value < 0) {
 					phaseSeed = 0;
 					ae = new ArgumentOutOfRangeException("PhaseSeed", value, clippedToLowerLimit);
-				} else if (v > int.MaxValue) {
+				} else if (value > int.MaxValue) {
 					phaseSeed = int.MaxValue;
 					ae = new ArgumentOutOfRangeException("PhaseSeed", value, clippedToUpperLimit);
 				} else {
-					phaseSeed = v;
+					phaseSeed = value;
 				}
 				if (ae != null) throw ae;
 			}
@@ -354,17 +351,15 @@ namespace Agilent.SYVOTOR.NPR
 		public string WaveformName {
 			get { return waveformName; }
 			set {
-				string v = value;
-
-				if (v.Length > 16) {
+				if (value.Length > 16) {
 					throw new IncorrectWaveformNameException("Waveform name exceeds 16 characters");
 				}
 
-				if (v.Length < 1) {
+				if (value.Length < 1) {
 					throw new IncorrectWaveformNameException("Waveform name must contain characters");
 				}
-				for (int i = 0; i < v.Length; i++) {
-					char c = v[i];
+				for (int i = 0; i < value.Length; i++) {
+					char c = value[i];
 					// Only letters, digits and . _ $ & # + - [ ] are accepted in the name.
 					if (!char.IsLetter(c) && !char.IsNumber(c) && char.ToUpper(c) != '.' && char.ToUpper(c) != '_'
 						&& char.ToUpper(c) != '$' && char.ToUpper(c) != '&' && char.ToUpper(c) != '#'
@@ -460,11 +455,11 @@ namespace Agilent.SYVOTOR.NPR
 			}
 
 			if (sa != null) {
-				double XHIGH = (project.Signal.Frequency + project.Signal.FrequencyShift);
-				double FXCENTXHIGH = Math.Abs(XHIGH + 0.5*project.Signal.NoiseBandwidth);
-				double FXCENTNXHIGH = Math.Abs(XHIGH - 0.5*project.Signal.NoiseBandwidth);
-				double FXHCENTR = Math.Max(FXCENTXHIGH, FXCENTNXHIGH);
-				if (FXHCENTR > sa.FrequencyMax) {
+				double shiftedFrequency = project.Signal.Frequency + project.Signal.FrequencyShift;
+				double upperEdge = Math.Abs(shiftedFrequency + 0.5*project.Signal.NoiseBandwidth);
+				double lowerEdge = Math.Abs(shiftedFrequency - 0.5*project.Signal.NoiseBandwidth);
+				double highestFrequency = Math.Max(upperEdge, lowerEdge);
+				if (highestFrequency > sa.FrequencyMax) {
 					throw new TallalorNPRSpectrumAnalyzerException("Frequency exceeds Spectrum Analyzer limit");
 				}
 			}
@@ -499,11 +494,11 @@ namespace Agilent.SYVOTOR.NPR
 		{
 			ArrayList toneList = new ArrayList(ToneCount);
 
-			double numeratorD = ToneCount;
-			double denominatorD = Math.Pow(numeratorD, 2);
+			double count = ToneCount;
+			double countSquared = Math.Pow(count, 2);
 			// This equals pi*(1-N*N)/N^3, where N is the tone count. Parabolic mode multiplies it
 			// by the square of the tone index.
-			double phaseIncrement = ((Math.PI/numeratorD) * (1 - denominatorD))/denominatorD;
+			double phaseIncrement = ((Math.PI/count) * (1 - countSquared))/countSquared;
 
 			// Generate phase scheme
 			Random randGen = new Random(PhaseSeed);
@@ -527,8 +522,7 @@ namespace Agilent.SYVOTOR.NPR
 				toneList.Add(tone);
 			}
 
-			SignalTone[] tones = (SignalTone[]) toneList.ToArray(typeof(SignalTone));
-			return tones;
+			return (SignalTone[]) toneList.ToArray(typeof(SignalTone));
 		}
 
 		internal bool IsNotched(long offset)
@@ -537,12 +531,12 @@ namespace Agilent.SYVOTOR.NPR
 			// Offsets advance by two per tone, so the centre in tones is doubled here while the
 			// half-width is not. A 1% notch on 801 tones spans offsets -8 to 8 exclusive, which
 			// removes 7 tones.
-			long toneNotchCntr =(long) (ToneCount*2 * NotchCenter/100);
-			long toneNotchWidth= (long) (ToneCount*NotchWidth/100);
+			long notchCenterOffset =(long) (ToneCount*2 * NotchCenter/100);
+			long notchHalfWidth= (long) (ToneCount*NotchWidth/100);
 
-			long minMagnitude = toneNotchCntr-toneNotchWidth;
-			long maxMagnitude = toneNotchCntr+toneNotchWidth;
-			if (offset > minMagnitude && offset < maxMagnitude) { 
+			long notchStart = notchCenterOffset-notchHalfWidth;
+			long notchEnd = notchCenterOffset+notchHalfWidth;
+			if (offset > notchStart && offset < notchEnd) { 
 				return true; 
 			}
 			return false;
@@ -556,17 +550,17 @@ namespace Agilent.SYVOTOR.NPR
 			get {
 				// The sample clock is floored to a whole multiple of the tone spacing so that
 				// every tone falls exactly on an FFT bin.
-				double clkFracPart = Math.Floor(ARBSampleClock/ToneSpacing);
-				double sampleClockDouble = clkFracPart*ToneSpacing;
+				double spacingsPerClock = Math.Floor(ARBSampleClock/ToneSpacing);
+				double snappedClock = spacingsPerClock*ToneSpacing;
 				// The buffer holds twice the clock divided by the spacing. With a 100 MHz clock
 				// and 100 kHz spacing that is 2000 points, which fits even offsets up to plus or
 				// minus 999.
-				long sampleClock = (long) Math.Round(2*sampleClockDouble/ToneSpacing);
-				Complex[] csd = new Complex[sampleClock];
+				long sampleCount = (long) Math.Round(2*snappedClock/ToneSpacing);
+				Complex[] csd = new Complex[sampleCount];
 				SignalTone[] signalTones = GetSignalTones();
 				foreach (SignalTone st in signalTones) {
 					long index = st.Offset;
-					if (index < 0) index += sampleClock;
+					if (index < 0) index += sampleCount;
 					csd[index] = st.ComplexValue;
 				}
 
@@ -587,9 +581,7 @@ namespace Agilent.SYVOTOR.NPR
 					}
 				}
 				double average = total/wave.Length;
-				double peakValue = peakPowerValue;
-				double par = peakValue/average;
-				return par;
+				return peakPowerValue/average;
 			}
 		}
 
@@ -599,18 +591,18 @@ namespace Agilent.SYVOTOR.NPR
 
 		private Segment BuildSegment(SignalGenerator sg)
 		{
-			double clkFracPart = Math.Floor(ARBSampleClock/ToneSpacing);
-			double sampleClockDouble = clkFracPart*ToneSpacing;
+			double spacingsPerClock = Math.Floor(ARBSampleClock/ToneSpacing);
+			double snappedClock = spacingsPerClock*ToneSpacing;
 			// This stores the snapped clock back through the setter, which also clears the
 			// correction data before the cancel tones below are read.
-			if (sampleClockDouble != ARBSampleClock) ARBSampleClock = sampleClockDouble;
+			if (snappedClock != ARBSampleClock) ARBSampleClock = snappedClock;
 
-			long sampleClock = (long) Math.Round(2*sampleClockDouble/ToneSpacing);
-			Complex[] csd = new Complex[sampleClock];
+			long sampleCount = (long) Math.Round(2*snappedClock/ToneSpacing);
+			Complex[] csd = new Complex[sampleCount];
 			SignalTone[] signalTones = GetSignalTones();
 			foreach (SignalTone st in signalTones) {
 				long index = st.Offset;
-				if (index < 0) index += sampleClock;
+				if (index < 0) index += sampleCount;
 
 				csd[index] = st.ComplexValue;
 			}
@@ -619,15 +611,15 @@ namespace Agilent.SYVOTOR.NPR
 			// the signal tone.
 			foreach (CancelTone ct in project.Corrections.GetCancelTones()) {
 				long index = ct.Offset;
-				if (index < 0) index += sampleClock;
+				if (index < 0) index += sampleCount;
 
 				csd[index] = ct.ComplexValue;
 			}
 			Complex[] wave = Dsp.IFFT(csd);
 
 			// Construct an NPR segment
-			Segment segment = new Segment(waveformName, sampleClock);
-			for (long k = 0; k < sampleClock; k++) {
+			Segment segment = new Segment(waveformName, sampleCount);
+			for (long k = 0; k < sampleCount; k++) {
 				segment[k] = wave[k];
 			}
 
