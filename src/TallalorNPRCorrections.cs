@@ -356,7 +356,7 @@ namespace Agilent.SYVOTOR.NPR
 		{
 			if (cancelTones == null)
 			{
-				ArrayList h = new ArrayList(project.Signal.ToneCount);
+				ArrayList toneList = new ArrayList(project.Signal.ToneCount);
 				for (int i=0; i<project.Signal.ToneCount; i++)
 				{
 					// Maps index i to a symmetric odd or even offset: with 4 tones i=0..3 gives
@@ -368,13 +368,13 @@ namespace Agilent.SYVOTOR.NPR
 						if (project.Signal.IsNotched(k))
 						{
 							CancelTone t = new CancelTone(k);
-							h.Add(t);
+							toneList.Add(t);
 						}
 					}
 				}
 				// The list is cached; later changes to the signal are not seen until
 				// ClearCorrectionData sets it back to null.
-				cancelTones = (CancelTone[])h.ToArray(typeof(CancelTone));
+				cancelTones = (CancelTone[])toneList.ToArray(typeof(CancelTone));
 			}
 			return cancelTones;
 		}
@@ -406,9 +406,9 @@ namespace Agilent.SYVOTOR.NPR
 			
 			// Stage events and the no-signal noise measurement are only used for this one waveform
 			// name.
-			bool load = "DynRbwOpt9" == project.Signal.WaveformName;
+			bool optimizeRbw = "DynRbwOpt9" == project.Signal.WaveformName;
 			
-			if (load && stageUpdatedHandler != null)
+			if (optimizeRbw && stageUpdatedHandler != null)
 				stageUpdatedHandler("Initialize");
 			
 			SignalGenerator sg = null;
@@ -437,7 +437,7 @@ namespace Agilent.SYVOTOR.NPR
 
 			if (correcting)
 			{
-				if (load && stageUpdatedHandler != null)
+				if (optimizeRbw && stageUpdatedHandler != null)
 					stageUpdatedHandler("Linear Calibration");
 				
 				ValidateCorrection(sg);
@@ -452,7 +452,7 @@ namespace Agilent.SYVOTOR.NPR
 				sg.Calibrate(sa);
 			}
 
-			if (load && stageUpdatedHandler != null)
+			if (optimizeRbw && stageUpdatedHandler != null)
 				stageUpdatedHandler("Measure");
 
 			CancelTone[] cancelTones = GetCancelTones();
@@ -468,7 +468,7 @@ namespace Agilent.SYVOTOR.NPR
 			// set reference level and attenuation
 			double powerMax = project.Signal.Amplitude + project.Signal.SignalPathGain;
 			double powerWithGain = powerMax - 10.0*Math.Log10(project.Signal.ToneCount);
-			// Rounds the per-tone power up to the next 10 dB step plus 10 dB headroom: a per-tone
+			// Rounds the per-tone power to the nearest 10 dB step plus 10 dB headroom: a per-tone
 			// power of -23 dBm gives a reference level of -10 dBm.
 			sa.ReferenceLevel = 10.0+10.0*Math.Round(powerWithGain/10.0);
 			// Each dB of target above 38 dB adds half a dB of attenuation: 50 dB gives 6 dB extra.
@@ -488,18 +488,18 @@ namespace Agilent.SYVOTOR.NPR
 			double rbw = 100;
 			// RBW is kept at or below half the tone spacing so neighbouring tones stay out of the
 			// measurement bandwidth.
-			double upperLimit1 = Math.Min(0.5*project.Signal.ToneSpacing, 1000);
-			rbw = Math.Min(rbw, upperLimit1);
+			double rbwLimit = Math.Min(0.5*project.Signal.ToneSpacing, 1000);
+			rbw = Math.Min(rbw, rbwLimit);
 			sa.RBW = rbw;
 			sa.VBW = rbw;
 
-			double ss = 0.2;
+			double sweepTime = 0.2;
 			// Must reset the sweep position to 0 before changing the sweep time, to avoid
 			// misalignment errors (timing).
-			sa.MarkerPosition = 0;	// Must reset sweep position to 0 before changing sweep to
-			sa.SweepTime = ss;		// avoid misalignment errors (timing).
+			sa.MarkerPosition = 0;
+			sa.SweepTime = sweepTime;
 			sa.MarkerFunction = SpectrumAnalyzer.MarkerFunctionType.Position;
-			sa.MarkerPosition = ss;
+			sa.MarkerPosition = sweepTime;
 			
 			// Determine closest tone to carrier
 
@@ -525,48 +525,48 @@ namespace Agilent.SYVOTOR.NPR
 			if (correcting)
 				project.Signal.PlayCurrentSignal(sg);
 			// The reference tone is swept ten times longer for a steadier level.
-			sa.SweepTime = ss*10;
-			sa.MarkerPosition = ss*10;
-			double maxLevelComplete = -200;
+			sa.SweepTime = sweepTime*10;
+			sa.MarkerPosition = sweepTime*10;
+			double noiseLevel = -200;
 				
 			double resolutionBandwidth = sa.RBW;
 			if (correcting)
 			{
-				if (load)
+				if (optimizeRbw)
 				{
 					// measure noise without signal
 					sg.RFOutputEnabled = false;
-					maxLevelComplete = MeasureTone(sa, tone);
+					noiseLevel = MeasureTone(sa, tone);
 				}
 			}
 			sg.RFOutputEnabled = true;
 				
-			// p is the reference level; all later tone levels are stored relative to it in dB.
-			double p = MeasureTone(sa,tone);
-			sa.SweepTime = ss;
-			sa.MarkerPosition = ss;
+			// All later tone levels are stored in dB relative to the reference tone's level.
+			double referenceToneLevel = MeasureTone(sa,tone);
+			sa.SweepTime = sweepTime;
+			sa.MarkerPosition = sweepTime;
 
 			if (correcting)
 			{
-				if (load)
+				if (optimizeRbw)
 				{
-					double testLevel = (p - maxLevelComplete) - 10.0;
+					double testLevel = (referenceToneLevel - noiseLevel) - 10.0;
 					// RBW is scaled by how far the signal-to-noise margin exceeds the target: a 10
 					// dB excess gives 10 times the RBW, then it is clamped to 10 to 1000 and half
 					// the spacing.
 					double tmpRBW = resolutionBandwidth * Math.Pow(10, (0.1 * (testLevel - desiredSuppression)));
 		
-					tmpRBW = Math.Min(tmpRBW, upperLimit1);
+					tmpRBW = Math.Min(tmpRBW, rbwLimit);
 					tmpRBW = Math.Min(tmpRBW, 1000);
 					tmpRBW = Math.Max(tmpRBW, 10);
 					// Sweep time tracks RBW, so 100 Hz gives 0.2 s.
-					ss = 20/tmpRBW;
+					sweepTime = 20/tmpRBW;
 		
 					sa.RBW = tmpRBW;
 					rbw = sa.RBW;
 					sa.VBW = rbw;
-					sa.SweepTime = ss;
-					sa.MarkerPosition = ss;
+					sa.SweepTime = sweepTime;
+					sa.MarkerPosition = sweepTime;
 				}
 			}
 			foreach (CancelTone ct in cancelTones)
@@ -604,12 +604,11 @@ namespace Agilent.SYVOTOR.NPR
 						if (tunedHandler != null) tunedHandler(ComputeFrequencyOffset(ct));
 						if (!ct.LevelValid)
 						{
-							double l = MeasureTone(sa, ct);
-							ct.LevelMeasured = l - p;
+							ct.LevelMeasured = MeasureTone(sa, ct) - referenceToneLevel;
 
 							if (levelUpdatedHandler != null) levelUpdatedHandler(ComputeFrequencyOffset(ct), ct.LevelMeasured);
 						}
-						// Levels are negative dB relative to p, so with a 50 dB target a tone
+						// Levels are negative dB relative to the reference tone, so with a 50 dB target a tone
 						// fails when it is above -50.
 						if (ct.LevelMeasured > - project.Corrections.DesiredSuppression)
 						{
@@ -647,9 +646,8 @@ namespace Agilent.SYVOTOR.NPR
 								ct.ReductionFlag = true;
 								ct.CorrectionsLocked = false;
 
-								double te = ct.LevelMeasured;
-								ct.Power = NPRIP.CalculateProbe1Power(te);
-								ct.Phase = NPRIP.CalculateProbe1Phase(te);
+								ct.Power = NPRIP.CalculateProbe1Power(ct.LevelMeasured);
+								ct.Phase = NPRIP.CalculateProbe1Phase(ct.LevelMeasured);
 							}
 						}
 					}
@@ -665,7 +663,7 @@ namespace Agilent.SYVOTOR.NPR
 						if (ct.ReductionFlag)
 						{
 							if (tunedHandler != null) tunedHandler(ComputeFrequencyOffset(ct));
-							ct.LevelProbe1 = MeasureTone(sa, ct) - p;
+							ct.LevelProbe1 = MeasureTone(sa, ct) - referenceToneLevel;
 							// A tone already below the target after probe 1 is locked and skips
 							// probe 2 and cancel.
 							if (ct.LevelProbe1 + cancellationThreshold < - desiredSuppression)
@@ -692,14 +690,14 @@ namespace Agilent.SYVOTOR.NPR
 						if (ct.ReductionFlag && ct.CorrectionsLocked == false)
 						{
 							if (tunedHandler != null) tunedHandler(ComputeFrequencyOffset(ct));
-							ct.LevelProbe2 = MeasureTone(sa, ct) - p;
+							ct.LevelProbe2 = MeasureTone(sa, ct) - referenceToneLevel;
 
-							double d12 = ct.LevelMeasured - ct.LevelProbe2;
-							bool a1 = ct.LevelProbe2 + cancellationThreshold < - desiredSuppression;
+							double drop = ct.LevelMeasured - ct.LevelProbe2;
+							bool belowTarget = ct.LevelProbe2 + cancellationThreshold < - desiredSuppression;
 							// A drop of more than 6 dB from probe 2 is also accepted as good
 							// enough.
-							bool a2 = d12 > 6.0;
-							if (a1 || a2)
+							bool droppedEnough = drop > 6.0;
+							if (belowTarget || droppedEnough)
 							{
 								ct.CorrectionsLocked = true;
 								if (levelUpdatedHandler != null) levelUpdatedHandler(ComputeFrequencyOffset(ct), ct.LevelProbe2);
@@ -723,14 +721,14 @@ namespace Agilent.SYVOTOR.NPR
 						if (ct.ReductionFlag && ct.CorrectionsLocked == false)
 						{
 							if (tunedHandler != null) tunedHandler(ComputeFrequencyOffset(ct));
-							double lc = MeasureTone(sa, ct) - p;
-							double r = ct.LevelProbe2;
-							if (lc < r)
-								r = lc;
+							double lc = MeasureTone(sa, ct) - referenceToneLevel;
+							double best = ct.LevelProbe2;
+							if (lc < best)
+								best = lc;
 
 							// A correction is kept only if the best of probe 2 and cancel improves
 							// on the start by more than 0.1 dB.
-							if(r + 0.1 < ct.LevelMeasured)
+							if(best + 0.1 < ct.LevelMeasured)
 							{
 								ct.CorrectionsLocked = true;
 								ct.Phase = NPRIP.CalculateFinalPhase(ct.LevelMeasured, ct.LevelProbe1, ct.LevelProbe2, lc);
@@ -780,7 +778,7 @@ namespace Agilent.SYVOTOR.NPR
 					partialIteration = true;
 				}
 			}
-			if (load && stageUpdatedHandler != null)
+			if (optimizeRbw && stageUpdatedHandler != null)
 				stageUpdatedHandler(abort?"Aborted":result.Succeeded?"Finished":"Failed");
 			foreach (CancelTone ct in cancelTones)
 			{
@@ -814,7 +812,7 @@ namespace Agilent.SYVOTOR.NPR
 
 		private double ComputeFrequencyOffset(Tone tone)
 		{
-			return ((double)tone.Offset) * project.Signal.ToneSpacing / 2;
+			return tone.Offset * project.Signal.ToneSpacing / 2;
 		}
 
 	}
