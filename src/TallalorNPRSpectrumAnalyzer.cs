@@ -27,18 +27,18 @@ namespace Agilent.SYVOTOR.NPR
         /// the connection failed.</returns>
         public string Connect(string address)
         {
-            SpectrumAnalyzer.ValidateSupportDelegate dValidateSupport =
+            SpectrumAnalyzer.ValidateSupportDelegate validateSupport =
                 new SpectrumAnalyzer.ValidateSupportDelegate(ValidateSupport);
             // ValidateSupport is passed in so the connection can report an unsupported model or
             // old firmware.
-            SpectrumAnalyzer si = SpectrumAnalyzer.Connect(address, dValidateSupport, true);
+            SpectrumAnalyzer sa = SpectrumAnalyzer.Connect(address, validateSupport, true);
 
-            if (si == null)
+            if (sa == null)
                 return null;
 
             // Each method returns the instrument to local control when done.
-            si.GoToLocal();
-            return si.ResourceName;
+            sa.GoToLocal();
+            return sa.ResourceName;
         }
 
         /// <summary>
@@ -176,10 +176,10 @@ namespace Agilent.SYVOTOR.NPR
 
         internal void TestSystem(SignalGenerator sg, SpectrumAnalyzer sa, ref bool hasRFConnection, ref bool hasRFReference)
         {
-            TallalorNPRSpectrumAnalyzerStatus sysSts = TestSystem(sg, sa);
+            TallalorNPRSpectrumAnalyzerStatus status = TestSystem(sg, sa);
             // A shifted signal that fails to follow also counts as a lost connection.
-            hasRFConnection = (sysSts.hasRFConnection && sysSts.mixerWorks);
-            hasRFReference = sysSts.hasRFReference;
+            hasRFConnection = (status.hasRFConnection && status.mixerWorks);
+            hasRFReference = status.hasRFReference;
 
         }
 
@@ -198,11 +198,9 @@ namespace Agilent.SYVOTOR.NPR
             // magnitude before use as a center frequency.
             double testFreq = project.Signal.Frequency + project.Signal.FrequencyShift;
             double testFreqAbs = Math.Abs(testFreq);
-            double sgMaxFreq = sg.RFFrequencyMax;
-            double saMaxFreq = sa.FrequencyMax;
             // Power per tone when the total is split evenly over ToneCount tones, e.g. -10 dBm
             // over 100 tones gives -10 - 20 = -30 dBm for the CW test tone.
-            double testAmpl = project.Signal.Amplitude - 10.0 * Math.Log10((double)project.Signal.ToneCount);
+            double testAmpl = project.Signal.Amplitude - 10.0 * Math.Log10(project.Signal.ToneCount);
             // The generator stays at the unshifted frequency while the analyzer looks at Frequency
             // + FrequencyShift.
             sg.RFFrequency = project.Signal.Frequency;
