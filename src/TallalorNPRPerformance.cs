@@ -23,7 +23,7 @@ namespace Agilent.SYVOTOR.NPR
 			p = new double[n];
 			for (int i=0; i<n; i++)
 			{
-				f[i] = ((double)cancelTones[i].Offset) * spacing / 2;
+				f[i] = cancelTones[i].Offset * spacing / 2;
 				// Powers are levels relative to the reference tone in dB, taken at the last full
 				// measurement.
 				p[i] = cancelTones[i].LevelMeasured;

@@ -2,7 +2,7 @@ using System;
 
 namespace Agilent.SYVOTOR.NPR
 {
-	#region TallalorNPRSpectrumAnalyzer
+	#region TallalorNPRSpectrumAnalyzerException
 	public class TallalorNPRSpectrumAnalyzerException : ApplicationException
 	{
 		public TallalorNPRSpectrumAnalyzerException(string message) : base(message)

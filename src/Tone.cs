@@ -81,8 +81,8 @@ namespace Agilent.SYVOTOR.NPR
             {
                 // A power of exactly 0.0 is treated as unit amplitude; otherwise dB converts to
                 // linear amplitude, e.g. -20 dB gives 0.1.
-                double temp = (Power == 0.0) ? 1.0 : Math.Pow(10,Power / 20.0);
-                return Complex.FromPolarComplex(temp, Phase);
+                double amplitude = (Power == 0.0) ? 1.0 : Math.Pow(10,Power / 20.0);
+                return Complex.FromPolarComplex(amplitude, Phase);
             }
         }
     }
