@@ -69,13 +69,13 @@ namespace Agilent.SYVOTOR.NPR
 			Complex[] wave = Dsp.IFFT(csd);
 			csd = null;
 
-			double[] psd = new double[length];
+			double[] samplePower = new double[length];
 			double total = 0;
 			for (int j = 0; j < length; j++) {
 				double re = wave[j].Real;
 				double im = wave[j].Imaginary;
-				psd[j] = re*re + im*im;
-				total += psd[j];
+				samplePower[j] = re*re + im*im;
+				total += samplePower[j];
 			}
 			wave = null;
 
@@ -86,14 +86,14 @@ namespace Agilent.SYVOTOR.NPR
 			// Samples below the mean power are counted straight away as lying under every
 			// threshold, since every threshold here is 0 dB or more.
 			for (int j = 0; j < length; j++) {
-				double v = psd[j];
+				double v = samplePower[j];
 				if (v >= average) {
 					levels.Add(10*Math.Log10(v/average));
 				} else {
 					count++;
 				}
 			}
-			psd = null;
+			samplePower = null;
 
 			double[] sortedLevels = (double[]) levels.ToArray(typeof(double));
 			
